@@ -1,0 +1,164 @@
+#!/usr/bin/env python3
+"""Writes the stand-in ONNX models of the scan model package: lc100, gcnet, drnet and u2netp.
+
+The trained models can't be had, so each stand-in is a small graph of plain operators that
+computes its answer from its input, with the input and output contracts that ScanAiModels and
+ScanPaperSegmentation expect. The protobuf is written by hand, so nothing beyond Python is needed.
+Usage: make_models.py OUTPUT_FOLDER
+"""
+import os
+import struct
+import sys
+
+
+def varint(value):
+    out = bytearray()
+    value &= (1 << 64) - 1
+    while True:
+        byte = value & 0x7F
+        value >>= 7
+        out.append(byte | (0x80 if value else 0))
+        if not value:
+            return bytes(out)
+
+
+def field(number, value):
+    """One protobuf field: int as varint, float as fixed32, bytes/str/list of parts as length-delimited."""
+    if isinstance(value, float):
+        return varint(number << 3 | 5) + struct.pack("<f", value)
+    if isinstance(value, int):
+        return varint(number << 3) + varint(value)
+    if isinstance(value, str):
+        value = value.encode()
+    if isinstance(value, list):
+        value = b"".join(value)
+    return varint(number << 3 | 2) + varint(len(value)) + value
+
+
+def tensor(name, dims, values, data_type=1):
+    """A FLOAT (1) or INT64 (7) initializer."""
+    raw = struct.pack("<%d%s" % (len(values), "f" if data_type == 1 else "q"), *values)
+    return [field(1, d) for d in dims] + [field(2, data_type), field(8, name), field(9, raw)]
+
+
+def attribute(name, value):
+    if isinstance(value, float):
+        return [field(1, name), field(2, value), field(20, 1)]
+    if isinstance(value, int):
+        return [field(1, name), field(3, value), field(20, 2)]
+    return [field(1, name)] + [field(8, v) for v in value] + [field(20, 7)]
+
+
+def node(op, inputs, outputs, **attributes):
+    parts = [field(1, i) for i in inputs] + [field(2, o) for o in outputs] + [field(4, op)]
+    return parts + [field(5, attribute(k, v)) for k, v in attributes.items()]
+
+
+def value_info(name, dims):
+    shape = [field(1, [field(1, d)] if isinstance(d, int) else [field(2, d)]) for d in dims]
+    return [field(1, name), field(2, [field(1, [field(1, 1), field(2, shape)])])]
+
+
+def model(name, nodes, initializers, inputs, outputs):
+    graph = [field(1, n) for n in nodes] + [field(2, name)] + [field(5, t) for t in initializers]
+    graph += [field(11, value_info(*i)) for i in inputs] + [field(12, value_info(*o)) for o in outputs]
+    return b"".join([field(1, 7), field(2, "scan-helper stand-in"), field(7, graph), field(8, [field(2, 13)])])
+
+
+def scalar(name, value):
+    return tensor(name, [], [value])
+
+
+def closing_and_threshold(source, size, prefix):
+    """Closes dark print narrower than size (dilate, then erode) and thresholds the result halfway
+    between its darkest and brightest value: 1 on paper, 0 off it, and 0 everywhere on a flat image."""
+    pool = dict(kernel_shape=[size, size], pads=[size // 2] * 4, strides=[1, 1])
+    return [
+        node("MaxPool", [source], [prefix + "dilated"], **pool),
+        node("Neg", [prefix + "dilated"], [prefix + "negated"]),
+        node("MaxPool", [prefix + "negated"], [prefix + "eroded"], **pool),
+        node("Neg", [prefix + "eroded"], [prefix + "closed"]),
+        node("ReduceMin", [prefix + "closed"], [prefix + "low"], axes=[2, 3], keepdims=1),
+        node("ReduceMax", [prefix + "closed"], [prefix + "high"], axes=[2, 3], keepdims=1),
+        node("Add", [prefix + "low", prefix + "high"], [prefix + "sum"]),
+        node("Mul", [prefix + "sum", "half"], [prefix + "cut"]),
+        node("Sub", [prefix + "closed", prefix + "cut"], [prefix + "lifted"]),
+        node("Mul", [prefix + "lifted", "steep"], [prefix + "scaled"]),
+        node("Clip", [prefix + "scaled", "zero", "one"], [prefix + "paper"]),
+    ]
+
+
+THRESHOLD = [scalar("half", 0.5), scalar("steep", 25.0), scalar("zero", 0.0), scalar("one", 1.0)]
+
+
+def lc100():
+    """[1,3,256,256] in 0..1 -> four 128x128 heatmaps for the top-left, top-right, bottom-right and
+    bottom-left corner of the bright page: the share of paper in the four quadrants around each
+    cell, high in the quadrant that points into the page and low in the other three, squared so
+    that the half answers along a side fall away."""
+    reach = 4
+    size = 2 * reach + 1
+    quadrants = ["upLeft", "upRight", "downRight", "downLeft"]
+    weights = [0.0] * (4 * size * size)
+    for channel, (top, left) in enumerate([(0, 0), (0, reach + 1), (reach + 1, reach + 1), (reach + 1, 0)]):
+        for row in range(top, top + reach):
+            for column in range(left, left + reach):
+                weights[channel * size * size + row * size + column] = 1.0 / (reach * reach)
+    nodes = [
+        node("ReduceMean", ["image"], ["gray"], axes=[1], keepdims=1),
+        node("AveragePool", ["gray"], ["small"], kernel_shape=[2, 2], strides=[2, 2]),
+    ] + closing_and_threshold("small", 5, "") + [
+        node("Conv", ["paper", "shares"], ["neighbours"], kernel_shape=[size, size], pads=[reach] * 4),
+        node("Split", ["neighbours"], ["paper" + q for q in quadrants], axis=1),
+        node("Sub", ["one", "neighbours"], ["empty"]),
+        node("Split", ["empty"], ["empty" + q for q in quadrants], axis=1),
+    ]
+    corners = []
+    for inward in ["downRight", "downLeft", "upLeft", "upRight"]:
+        others = ["empty" + q for q in quadrants if q != inward]
+        name = "corner" + inward
+        nodes += [node("Mul", ["paper" + inward, others[0]], [name + "1"]), node("Mul", [name + "1", others[1]], [name + "2"]),
+                  node("Mul", [name + "2", others[2]], [name + "3"]), node("Mul", [name + "3", name + "3"], [name])]
+        corners.append(name)
+    nodes.append(node("Concat", corners, ["heatmaps"], axis=1))
+    initializers = THRESHOLD + [tensor("shares", [4, 1, size, size], weights)]
+    return model("lc100", nodes, initializers, [("image", [1, 3, 256, 256])], [("heatmaps", [1, 4, 128, 128])])
+
+
+def gcnet():
+    """[1,3,H,W] -> the paper background: a local maximum that removes the print, then a local mean."""
+    nodes = [
+        node("MaxPool", ["image"], ["lightest"], kernel_shape=[15, 15], pads=[7] * 4, strides=[1, 1]),
+        node("AveragePool", ["lightest"], ["background"], kernel_shape=[15, 15], pads=[7] * 4, strides=[1, 1], count_include_pad=0),
+    ]
+    return model("gcnet", nodes, [], [("image", [1, 3, "height", "width"])], [("background", [1, 3, "height", "width"])])
+
+
+def drnet():
+    """[1,6,H,W] (source planes, then source / background) -> the page without shading: the ratio planes."""
+    initializers = [tensor("starts", [1], [3], 7), tensor("ends", [1], [6], 7), tensor("axes", [1], [1], 7)]
+    nodes = [node("Slice", ["guided", "starts", "ends", "axes"], ["page"])]
+    return model("drnet", nodes, initializers, [("guided", [1, 6, "height", "width"])], [("page", [1, 3, "height", "width"])])
+
+
+def u2netp():
+    """"input.1" [1,3,320,320] (normalised R,G,B) -> "1959" [1,1,320,320]: 1 on paper, 0 off it."""
+    std = [0.229, 0.224, 0.225]
+    mean = [0.485, 0.456, 0.406]
+    nodes = [node("Conv", ["input.1", "unnormalise", "offset"], ["gray"], kernel_shape=[1, 1])]
+    nodes += closing_and_threshold("gray", 9, "")
+    nodes.append(node("Identity", ["paper"], ["1959"]))
+    initializers = THRESHOLD + [tensor("unnormalise", [1, 3, 1, 1], [s / 3 for s in std]), tensor("offset", [1], [sum(mean) / 3])]
+    return model("u2netp", nodes, initializers, [("input.1", [1, 3, 320, 320])], [("1959", [1, 1, 320, 320])])
+
+
+def main():
+    folder = sys.argv[1]
+    os.makedirs(folder, exist_ok=True)
+    for name, build in [("lc100", lc100), ("gcnet", gcnet), ("drnet", drnet), ("u2netp", u2netp)]:
+        with open(os.path.join(folder, name + ".onnx"), "wb") as handle:
+            handle.write(build())
+
+
+if __name__ == "__main__":
+    main()
