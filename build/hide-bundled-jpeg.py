@@ -9,6 +9,7 @@ libjpeg.so.62 also defines makes versioned references from other libraries skip 
 while OpenCV's own references still reach them.
 Usage: hide-bundled-jpeg.py LIBRARY [LIBJPEG62]
 """
+import glob
 import struct
 import sys
 
@@ -39,7 +40,11 @@ def dynamic_symbols(data):
 
 def main():
     path = sys.argv[1]
-    reference = sys.argv[2] if len(sys.argv) > 2 else "/usr/lib/x86_64-linux-gnu/libjpeg.so.62"
+    references = sys.argv[2:] or glob.glob("/usr/lib/*-linux-gnu/libjpeg.so.62")
+    if not references:
+        print("no libjpeg.so.62 here: nothing to hide %s from" % path)
+        return
+    reference = references[0]
     with open(reference, "rb") as handle:
         names = {name for _, name, defined in dynamic_symbols(handle.read())[0] if defined and name}
     with open(path, "rb") as handle:
