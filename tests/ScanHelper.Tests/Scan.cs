@@ -67,6 +67,11 @@ namespace PdfWorkbench.ScanHelper.Tests
             return ((System.Collections.IEnumerable)result[key]).Cast<System.Collections.IEnumerable>().Select(p => p.Cast<object>().Select(Convert.ToDouble).ToArray()).ToArray();
         }
 
+        internal static string[] Texts(Dictionary<string, object> result, string key)
+        {
+            return ((System.Collections.IEnumerable)result[key]).Cast<string>().ToArray();
+        }
+
         internal static void Near(Point2f[] expected, double[][] actual, double tolerance)
         {
             for (int i = 0; i < 4; i++)
