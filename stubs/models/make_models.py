@@ -69,26 +69,29 @@ def scalar(name, value):
     return tensor(name, [], [value])
 
 
-def closing_and_threshold(source, size, prefix):
-    """Closes dark print narrower than size (dilate, then erode) and thresholds the result halfway
-    between its darkest and brightest value: 1 on paper, 0 off it, and 0 everywhere on a flat image."""
+def paper_score(source, size, steepness):
+    """Closes dark print narrower than size (dilate, then erode), scales the result to its share
+    of the way from its darkest to its brightest value, and maps shares above one half onto 0..1
+    at the given steepness: 1 on paper, 0 off it, and 0 everywhere on a flat image."""
     pool = dict(kernel_shape=[size, size], pads=[size // 2] * 4, strides=[1, 1])
     return [
-        node("MaxPool", [source], [prefix + "dilated"], **pool),
-        node("Neg", [prefix + "dilated"], [prefix + "negated"]),
-        node("MaxPool", [prefix + "negated"], [prefix + "eroded"], **pool),
-        node("Neg", [prefix + "eroded"], [prefix + "closed"]),
-        node("ReduceMin", [prefix + "closed"], [prefix + "low"], axes=[2, 3], keepdims=1),
-        node("ReduceMax", [prefix + "closed"], [prefix + "high"], axes=[2, 3], keepdims=1),
-        node("Add", [prefix + "low", prefix + "high"], [prefix + "sum"]),
-        node("Mul", [prefix + "sum", "half"], [prefix + "cut"]),
-        node("Sub", [prefix + "closed", prefix + "cut"], [prefix + "lifted"]),
-        node("Mul", [prefix + "lifted", "steep"], [prefix + "scaled"]),
-        node("Clip", [prefix + "scaled", "zero", "one"], [prefix + "paper"]),
+        node("MaxPool", [source], ["dilated"], **pool),
+        node("Neg", ["dilated"], ["negated"]),
+        node("MaxPool", ["negated"], ["eroded"], **pool),
+        node("Neg", ["eroded"], ["closed"]),
+        node("ReduceMin", ["closed"], ["low"], axes=[2, 3], keepdims=1),
+        node("ReduceMax", ["closed"], ["high"], axes=[2, 3], keepdims=1),
+        node("Sub", ["closed", "low"], ["lifted"]),
+        node("Sub", ["high", "low"], ["range"]),
+        node("Add", ["range", "tiny"], ["divisor"]),
+        node("Div", ["lifted", "divisor"], ["share"]),
+        node("Sub", ["share", "half"], ["centred"]),
+        node("Mul", ["centred", steepness], ["scaled"]),
+        node("Clip", ["scaled", "zero", "one"], ["paper"]),
     ]
 
 
-THRESHOLD = [scalar("half", 0.5), scalar("steep", 25.0), scalar("zero", 0.0), scalar("one", 1.0)]
+THRESHOLD = [scalar("half", 0.5), scalar("tiny", 0.001), scalar("zero", 0.0), scalar("one", 1.0), scalar("steep", 16.0), scalar("soft", 2.0)]
 
 
 def lc100():
@@ -107,7 +110,7 @@ def lc100():
     nodes = [
         node("ReduceMean", ["image"], ["gray"], axes=[1], keepdims=1),
         node("AveragePool", ["gray"], ["small"], kernel_shape=[2, 2], strides=[2, 2]),
-    ] + closing_and_threshold("small", 5, "") + [
+    ] + paper_score("small", 5, "steep") + [
         node("Conv", ["paper", "shares"], ["neighbours"], kernel_shape=[size, size], pads=[reach] * 4),
         node("Split", ["neighbours"], ["paper" + q for q in quadrants], axis=1),
         node("Sub", ["one", "neighbours"], ["empty"]),
@@ -142,12 +145,18 @@ def drnet():
 
 
 def u2netp():
-    """"input.1" [1,3,320,320] (normalised R,G,B) -> "1959" [1,1,320,320]: 1 on paper, 0 off it."""
+    """"input.1" [1,3,320,320] (normalised R,G,B) -> "1959" [1,1,320,320]: 1 on paper, 0 off it,
+    soft along the page's edge so that the enlarged mask follows the edge between the cells; a
+    cell counts as paper (0.5) when three quarters of it are, and the score is then narrowed by
+    one cell so that the blurred rim of the page is left to the cleanup."""
     std = [0.229, 0.224, 0.225]
     mean = [0.485, 0.456, 0.406]
     nodes = [node("Conv", ["input.1", "unnormalise", "offset"], ["gray"], kernel_shape=[1, 1])]
-    nodes += closing_and_threshold("gray", 9, "")
-    nodes.append(node("Identity", ["paper"], ["1959"]))
+    nodes += paper_score("gray", 9, "soft") + [
+        node("Neg", ["paper"], ["background"]),
+        node("MaxPool", ["background"], ["widened"], kernel_shape=[3, 3], pads=[1] * 4, strides=[1, 1]),
+        node("Neg", ["widened"], ["1959"]),
+    ]
     initializers = THRESHOLD + [tensor("unnormalise", [1, 3, 1, 1], [s / 3 for s in std]), tensor("offset", [1], [sum(mean) / 3])]
     return model("u2netp", nodes, initializers, [("input.1", [1, 3, 320, 320])], [("1959", [1, 1, 320, 320])])
 
