@@ -69,10 +69,10 @@ def scalar(name, value):
     return tensor(name, [], [value])
 
 
-def paper_score(source, size, steepness):
+def paper_score(source, size):
     """Closes dark print narrower than size (dilate, then erode), scales the result to its share
     of the way from its darkest to its brightest value, and maps shares above one half onto 0..1
-    at the given steepness: 1 on paper, 0 off it, and 0 everywhere on a flat image."""
+    at the steepness of its initializers: 1 on paper, 0 off it, and 0 everywhere on a flat image."""
     pool = dict(kernel_shape=[size, size], pads=[size // 2] * 4, strides=[1, 1])
     return [
         node("MaxPool", [source], ["dilated"], **pool),
@@ -86,12 +86,13 @@ def paper_score(source, size, steepness):
         node("Add", ["range", "tiny"], ["divisor"]),
         node("Div", ["lifted", "divisor"], ["share"]),
         node("Sub", ["share", "half"], ["centred"]),
-        node("Mul", ["centred", steepness], ["scaled"]),
+        node("Mul", ["centred", "steepness"], ["scaled"]),
         node("Clip", ["scaled", "zero", "one"], ["paper"]),
     ]
 
 
-THRESHOLD = [scalar("half", 0.5), scalar("tiny", 0.001), scalar("zero", 0.0), scalar("one", 1.0), scalar("steep", 16.0), scalar("soft", 2.0)]
+def paper_initializers(steepness):
+    return [scalar("half", 0.5), scalar("tiny", 0.001), scalar("zero", 0.0), scalar("one", 1.0), scalar("steepness", steepness)]
 
 
 def lc100():
@@ -110,7 +111,7 @@ def lc100():
     nodes = [
         node("ReduceMean", ["image"], ["gray"], axes=[1], keepdims=1),
         node("AveragePool", ["gray"], ["small"], kernel_shape=[2, 2], strides=[2, 2]),
-    ] + paper_score("small", 5, "steep") + [
+    ] + paper_score("small", 5) + [
         node("Conv", ["paper", "shares"], ["neighbours"], kernel_shape=[size, size], pads=[reach] * 4),
         node("Split", ["neighbours"], ["paper" + q for q in quadrants], axis=1),
         node("Sub", ["one", "neighbours"], ["empty"]),
@@ -124,14 +125,16 @@ def lc100():
                   node("Mul", [name + "2", others[2]], [name + "3"]), node("Mul", [name + "3", name + "3"], [name])]
         corners.append(name)
     nodes.append(node("Concat", corners, ["heatmaps"], axis=1))
-    initializers = THRESHOLD + [tensor("shares", [4, 1, size, size], weights)]
+    initializers = paper_initializers(16.0) + [tensor("shares", [4, 1, size, size], weights)]
     return model("lc100", nodes, initializers, [("image", [1, 3, 256, 256])], [("heatmaps", [1, 4, 128, 128])])
 
 
 def gcnet():
-    """[1,3,H,W] -> the paper background: a local maximum that removes the print, then a local mean."""
+    """[1,3,H,W] -> the paper background: a light blur, so that the bright ringing beside sharp
+    print does not count as paper, a local maximum that removes the print, then a local mean."""
     nodes = [
-        node("MaxPool", ["image"], ["lightest"], kernel_shape=[15, 15], pads=[7] * 4, strides=[1, 1]),
+        node("AveragePool", ["image"], ["blurred"], kernel_shape=[5, 5], pads=[2] * 4, strides=[1, 1], count_include_pad=0),
+        node("MaxPool", ["blurred"], ["lightest"], kernel_shape=[15, 15], pads=[7] * 4, strides=[1, 1]),
         node("AveragePool", ["lightest"], ["background"], kernel_shape=[15, 15], pads=[7] * 4, strides=[1, 1], count_include_pad=0),
     ]
     return model("gcnet", nodes, [], [("image", [1, 3, "height", "width"])], [("background", [1, 3, "height", "width"])])
@@ -152,12 +155,12 @@ def u2netp():
     std = [0.229, 0.224, 0.225]
     mean = [0.485, 0.456, 0.406]
     nodes = [node("Conv", ["input.1", "unnormalise", "offset"], ["gray"], kernel_shape=[1, 1])]
-    nodes += paper_score("gray", 9, "soft") + [
+    nodes += paper_score("gray", 9) + [
         node("Neg", ["paper"], ["background"]),
         node("MaxPool", ["background"], ["widened"], kernel_shape=[3, 3], pads=[1] * 4, strides=[1, 1]),
         node("Neg", ["widened"], ["1959"]),
     ]
-    initializers = THRESHOLD + [tensor("unnormalise", [1, 3, 1, 1], [s / 3 for s in std]), tensor("offset", [1], [sum(mean) / 3])]
+    initializers = paper_initializers(2.0) + [tensor("unnormalise", [1, 3, 1, 1], [s / 3 for s in std]), tensor("offset", [1], [sum(mean) / 3])]
     return model("u2netp", nodes, initializers, [("input.1", [1, 3, 320, 320])], [("1959", [1, 1, 320, 320])])
 
 

@@ -1,0 +1,64 @@
+using System.IO;
+using OpenCvSharp;
+using Xunit;
+
+namespace PdfWorkbench.ScanHelper.Tests
+{
+    /// <summary>Job 8: LoadOrientedImage and ValidateImageDimensions.</summary>
+    public class LoadingTests
+    {
+        static System.Collections.Generic.Dictionary<string, object> Detect(string folder, string input) => Scan.Run(folder, Scan.Request("detect", input, "detectMode", "full"));
+
+        [Fact]
+        public void Jpeg_png_bmp_and_gif_photos_load()
+        {
+            var folder = Scan.Folder();
+            using (var page = Scan.Page(320, 240))
+            {
+                foreach (var name in new[] { "page.jpg", "page.png", "page.bmp" })
+                {
+                    var result = Detect(folder, Scan.Save(page, folder, name));
+                    Assert.Equal(320, result["width"]);
+                    Assert.Equal(240, result["height"]);
+                }
+                var gif = Path.Combine(folder, "page.gif");
+                using (var bitmap = new System.Drawing.Bitmap(new MemoryStream(page.ToBytes(".png")))) bitmap.Save(gif, System.Drawing.Imaging.ImageFormat.Gif);
+                Assert.Equal(240, Detect(folder, gif)["height"]);
+            }
+            File.WriteAllText(Path.Combine(folder, "text.png"), "not an image");
+            Assert.NotEmpty(Scan.Error(folder, Scan.Request("detect", Path.Combine(folder, "text.png"), "detectMode", "full")));
+        }
+
+        [Fact]
+        public void Transparent_areas_become_white()
+        {
+            var folder = Scan.Folder();
+            string input;
+            using (var image = new Mat(200, 200, MatType.CV_8UC4, new Scalar(50, 50, 50, 255)))
+            {
+                using (var left = new Mat(image, new Rect(0, 0, 100, 200))) left.SetTo(new Scalar(0, 0, 0, 0));
+                input = Scan.Save(image, folder, "alpha.png");
+            }
+            var result = Scan.Run(folder, Scan.Request("render", input, "output", Path.Combine(folder, "out.png"), "corners", Scan.FullFrame, "scanStyle", "photo"));
+            using (var output = Cv2.ImRead((string)result["outputPath"]))
+            {
+                Assert.True(Scan.Brightness(output, new Rect(10, 10, 80, 180)) > 250);
+                Assert.InRange(Scan.Brightness(output, new Rect(110, 10, 80, 180)), 45, 55);
+            }
+        }
+
+        [Fact]
+        public void Photos_too_small_too_large_or_too_heavy_are_refused()
+        {
+            var folder = Scan.Folder();
+            string Save(int width, int height, string name) { using (var image = new Mat(height, width, MatType.CV_8UC1, Scalar.All(200))) return Scan.Save(image, folder, name); }
+            Assert.Equal(16, Detect(folder, Save(16, 16, "smallest.png"))["width"]);
+            Assert.Contains("过小", Scan.Error(folder, Scan.Request("detect", Save(15, 400, "narrow.png"), "detectMode", "full")));
+            Assert.Contains("尺寸限制", Scan.Error(folder, Scan.Request("detect", Save(20001, 16, "wide.png"), "detectMode", "full")));
+            Assert.Contains("尺寸限制", Scan.Error(folder, Scan.Request("detect", Save(10000, 5001, "many.png"), "detectMode", "full")));
+            var heavy = Path.Combine(folder, "heavy.png");
+            using (var file = File.Create(heavy)) file.SetLength(150L * 1024 * 1024 + 1);
+            Assert.Contains("150 MB", Scan.Error(folder, Scan.Request("detect", heavy, "detectMode", "full")));
+        }
+    }
+}
