@@ -68,7 +68,7 @@ namespace PdfWorkbench.ScanHelper.Tests
             using (var page = Scan.Page(800, 1000))
             {
                 // A dark strip 12 pixels wide along the left edge: background left in the crop.
-                page.ColRange(0, 12).SetTo(new Scalar(60, 64, 70));
+                using (var strip = page.ColRange(0, 12)) strip.SetTo(new Scalar(60, 64, 70));
                 input = Scan.Save(page, folder, "residue.png");
             }
             foreach (var mode in new[] { "light", "smart" })

@@ -9,21 +9,33 @@ namespace PdfWorkbench.ScanHelper.Tests
     {
         static System.Collections.Generic.Dictionary<string, object> Detect(string folder, string input) => Scan.Run(folder, Scan.Request("detect", input, "detectMode", "full"));
 
+        /// <summary>The photo as the program reads it, through its source preview, differs little from what was saved.</summary>
+        static void Loads(string folder, string input, Mat expected)
+        {
+            var preview = input + ".png";
+            var result = Scan.Run(folder, Scan.Request("detect", input, "detectMode", "full", "sourcePreview", preview));
+            Assert.Equal(expected.Width, result["width"]);
+            Assert.Equal(expected.Height, result["height"]);
+            using (var loaded = Cv2.ImRead(preview)) using (var difference = new Mat())
+            {
+                Cv2.Absdiff(loaded, expected, difference);
+                var mean = Cv2.Mean(difference);
+                Assert.True(mean.Val0 + mean.Val1 + mean.Val2 < 12, input);
+            }
+        }
+
         [Fact]
         public void Jpeg_png_bmp_and_gif_photos_load()
         {
             var folder = Scan.Folder();
             using (var page = Scan.Page(320, 240))
             {
-                foreach (var name in new[] { "page.jpg", "page.png", "page.bmp" })
-                {
-                    var result = Detect(folder, Scan.Save(page, folder, name));
-                    Assert.Equal(320, result["width"]);
-                    Assert.Equal(240, result["height"]);
-                }
+                // A red quarter, so that lost color or a turned page shows.
+                Cv2.Rectangle(page, new Rect(0, 0, 160, 120), new Scalar(40, 40, 200), -1);
+                foreach (var name in new[] { "page.jpg", "page.png", "page.bmp" }) Loads(folder, Scan.Save(page, folder, name), page);
                 var gif = Path.Combine(folder, "page.gif");
                 using (var bitmap = new System.Drawing.Bitmap(new MemoryStream(page.ToBytes(".png")))) bitmap.Save(gif, System.Drawing.Imaging.ImageFormat.Gif);
-                Assert.Equal(240, Detect(folder, gif)["height"]);
+                Loads(folder, gif, page);
             }
             File.WriteAllText(Path.Combine(folder, "text.png"), "not an image");
             Assert.NotEmpty(Scan.Error(folder, Scan.Request("detect", Path.Combine(folder, "text.png"), "detectMode", "full")));

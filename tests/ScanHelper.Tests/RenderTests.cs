@@ -30,7 +30,10 @@ namespace PdfWorkbench.ScanHelper.Tests
                     // No background is left in the corners, and the text is still dark.
                     foreach (var corner in new[] { new Point(0, 0), new Point(image.Width - 16, 0), new Point(0, image.Height - 16), new Point(image.Width - 16, image.Height - 16) })
                         Assert.True(Scan.Brightness(image, new Rect(corner, new Size(16, 16))) > 200);
-                    using (var gray = image.CvtColor(ColorConversionCodes.BGR2GRAY)) using (var dark = gray.LessThan(100)) Assert.True(Cv2.CountNonZero(dark) > 2000);
+                    // The lines start at the left margin and end before the right third: not mirrored.
+                    using (var gray = image.CvtColor(ColorConversionCodes.BGR2GRAY)) using (var dark = gray.Threshold(99, 255, ThresholdTypes.BinaryInv))
+                    using (var left = new Mat(dark, new Rect(0, 0, dark.Width / 3, dark.Height))) using (var right = new Mat(dark, new Rect(dark.Width * 2 / 3, 0, dark.Width - dark.Width * 2 / 3, dark.Height)))
+                        Assert.True(Cv2.CountNonZero(left) > 2000 && Cv2.CountNonZero(right) < Cv2.CountNonZero(left) / 4);
                 }
             }
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(folder, "page.jpeg")).Take(2));
