@@ -21,9 +21,17 @@ namespace PdfWorkbench.ScanHelper.Tests
         internal static readonly double[][] FullFrame = { new double[] { 0, 0 }, new double[] { 1, 0 }, new double[] { 1, 1 }, new double[] { 0, 1 } };
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
+        /// <summary>Each test works in a folder of its own below Root; a run clears the folders of the run before.</summary>
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "scan-helper-tests");
+
+        static Scan()
+        {
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        }
+
         internal static string Folder()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "scan-helper-tests", Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
