@@ -16,12 +16,7 @@ namespace PdfWorkbench.ScanHelper.Tests
             return Scan.PageCorners.Select((p, i) => new[] { p.X + signs[i][0] * margin, p.Y + signs[i][1] * margin }).ToArray();
         }
 
-        static Dictionary<string, object> Render(string folder, string input, params object[] pairs)
-        {
-            var request = Scan.Request("render", input, "output", Path.Combine(folder, System.Guid.NewGuid().ToString("N") + ".png"), "shadowMode", "off");
-            for (int i = 0; i < pairs.Length; i += 2) request[(string)pairs[i]] = pairs[i + 1];
-            return Scan.Run(folder, request);
-        }
+        static Dictionary<string, object> Render(string folder, string input, params object[] pairs) => Scan.Render(folder, input, new object[] { "shadowMode", "off" }.Concat(pairs).ToArray());
 
         /// <summary>Darkest 8-pixel-wide strip along the left, top, right and bottom edges.</summary>
         static double DarkestRim(Mat image)

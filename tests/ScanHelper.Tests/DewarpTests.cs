@@ -1,4 +1,4 @@
-using System.IO;
+using System.Linq;
 using OpenCvSharp;
 using Xunit;
 
@@ -7,12 +7,8 @@ namespace PdfWorkbench.ScanHelper.Tests
     /// <summary>Job 5: flattening curved text lines and table rules.</summary>
     public class DewarpTests
     {
-        static System.Collections.Generic.Dictionary<string, object> Render(string folder, Mat page, string name, params object[] pairs)
-        {
-            var request = Scan.Request("render", Scan.Save(page, folder, name + ".png"), "output", Path.Combine(folder, name + "-out.png"), "corners", Scan.FullFrame, "shadowMode", "off", "borderMode", "off");
-            for (int i = 0; i < pairs.Length; i += 2) request[(string)pairs[i]] = pairs[i + 1];
-            return Scan.Run(folder, request);
-        }
+        static System.Collections.Generic.Dictionary<string, object> Render(string folder, Mat page, string name, params object[] pairs) =>
+            Scan.Render(folder, Scan.Save(page, folder, name + ".png"), new object[] { "corners", Scan.FullFrame, "shadowMode", "off", "borderMode", "off" }.Concat(pairs).ToArray());
 
         [Fact]
         public void Curved_text_lines_are_straightened()

@@ -26,12 +26,7 @@ namespace PdfWorkbench.ScanHelper.Tests
             }
         }
 
-        static Dictionary<string, object> Render(string folder, string input, params object[] pairs)
-        {
-            var request = Scan.Request("render", input, "output", Path.Combine(folder, System.Guid.NewGuid().ToString("N") + ".png"), "corners", Scan.FullFrame);
-            for (int i = 0; i < pairs.Length; i += 2) request[(string)pairs[i]] = pairs[i + 1];
-            return Scan.Run(folder, request);
-        }
+        static Dictionary<string, object> Render(string folder, string input, params object[] pairs) => Scan.Render(folder, input, new object[] { "corners", Scan.FullFrame }.Concat(pairs).ToArray());
 
         /// <summary>Paper brightness near the left edge less that near the right edge, both below the text.</summary>
         static double Shading(Mat image) => Scan.Brightness(image, new Rect(image.Width - 60, image.Height - 60, 40, 40)) - Scan.Brightness(image, new Rect(20, image.Height - 60, 40, 40));

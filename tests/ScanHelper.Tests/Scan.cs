@@ -70,6 +70,12 @@ namespace PdfWorkbench.ScanHelper.Tests
             return request;
         }
 
+        /// <summary>Renders input to a new PNG in folder, with the request fields given in pairs.</summary>
+        internal static Dictionary<string, object> Render(string folder, string input, params object[] pairs)
+        {
+            return Run(folder, Request("render", input, new object[] { "output", Path.Combine(folder, Guid.NewGuid().ToString("N") + ".png") }.Concat(pairs).ToArray()));
+        }
+
         internal static double[][] Corners(Dictionary<string, object> result, string key = "corners")
         {
             return ((System.Collections.IEnumerable)result[key]).Cast<System.Collections.IEnumerable>().Select(p => p.Cast<object>().Select(Convert.ToDouble).ToArray()).ToArray();
