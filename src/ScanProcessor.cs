@@ -252,13 +252,14 @@ namespace PdfWorkbench.ScanHelper
         /// Decodes the file into an upright 8-bit BGR Mat that the caller owns. GDI+ opens the file
         /// with image-data validation off only to read the header size, alpha and the EXIF
         /// orientation; OpenCV decodes the pixels with its own orientation handling switched off,
-        /// and the orientation is applied exactly once by the switch below.
+        /// and the orientation is applied exactly once by the switch below. Under Mono, libgdiplus
+        /// reads EXIF only from a file opened by path, and decodes the pixels on any load.
         /// </summary>
         private static Mat LoadOrientedImage(string path)
         {
             int width, height; int orientation = 1; bool withAlpha;
             using (var stream = File.OpenRead(path))
-            using (var probe = Image.FromStream(stream, false, false))
+            using (var probe = Type.GetType("Mono.Runtime") == null ? Image.FromStream(stream, false, false) : Image.FromFile(path, false))
             {
                 // Dimensions are checked from the header before the pixels are decoded, so an
                 // oversized image is refused early.
@@ -273,6 +274,8 @@ namespace PdfWorkbench.ScanHelper
                     // its first two bytes, and an unreadable property leaves orientation at 1,
                     // meaning no change.
                     try { var item = probe.GetPropertyItem(274); if (item.Value.Length >= 2) orientation = BitConverter.ToUInt16(item.Value, 0); } catch (ArgumentException) { }
+                    // libgdiplus keeps a big-endian file's byte order, so its 6 arrives as 0x0600.
+                    if (orientation > 0xFF) orientation >>= 8;
                 }
             }
             // Images with alpha, or that OpenCV cannot decode, are flattened onto white through GDI+.

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using OpenCvSharp;
 using Xunit;
 
@@ -39,6 +40,35 @@ namespace PdfWorkbench.ScanHelper.Tests
             }
             File.WriteAllText(Path.Combine(folder, "text.png"), "not an image");
             Assert.NotEmpty(Scan.Error(folder, Scan.Request("detect", Path.Combine(folder, "text.png"), "detectMode", "full")));
+        }
+
+        /// <summary>A JPEG whose EXIF block, in the given byte order, holds only the orientation tag.</summary>
+        static string WithOrientation(Mat page, string path, int orientation, bool bigEndian)
+        {
+            byte o = (byte)orientation;
+            var tiff = bigEndian
+                ? new byte[] { 0x4D, 0x4D, 0, 0x2A, 0, 0, 0, 8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, o, 0, 0, 0, 0, 0, 0 }
+                : new byte[] { 0x49, 0x49, 0x2A, 0, 8, 0, 0, 0, 1, 0, 0x12, 0x01, 3, 0, 1, 0, 0, 0, o, 0, 0, 0, 0, 0, 0, 0 };
+            var jpeg = page.ToBytes(".jpg");
+            var exif = new byte[] { 0xFF, 0xE1, 0, (byte)(8 + tiff.Length), 0x45, 0x78, 0x69, 0x66, 0, 0 };
+            File.WriteAllBytes(path, jpeg.Take(2).Concat(exif).Concat(tiff).Concat(jpeg.Skip(2)).ToArray());
+            return path;
+        }
+
+        [Fact]
+        public void Exif_orientation_turns_the_photo_upright()
+        {
+            var folder = Scan.Folder();
+            using (var page = Scan.Page(320, 240))
+            using (var clockwise = new Mat()) using (var counterclockwise = new Mat())
+            {
+                Cv2.Rectangle(page, new Rect(0, 0, 160, 120), new Scalar(40, 40, 200), -1);
+                Cv2.Rotate(page, clockwise, RotateFlags.Rotate90Clockwise);
+                Cv2.Rotate(page, counterclockwise, RotateFlags.Rotate90Counterclockwise);
+                // Phones write either byte order; 6 asks for a clockwise turn, 8 for the other way.
+                Loads(folder, WithOrientation(page, Path.Combine(folder, "motorola.jpg"), 6, true), clockwise);
+                Loads(folder, WithOrientation(page, Path.Combine(folder, "intel.jpg"), 8, false), counterclockwise);
+            }
         }
 
         [Fact]
