@@ -13,8 +13,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
+using Microsoft.ML.OnnxRuntime;
+using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 
 namespace PdfWorkbench.ScanHelper
@@ -26,7 +29,7 @@ namespace PdfWorkbench.ScanHelper
         /// assembly resolver reads it, and later calls must name the same folder.
         /// </summary>
         static string runtimeRoot;
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true)]
+        [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
         static extern bool SetDllDirectory(string path);
         /// <summary>
         /// Checks that the three runtime files are present, either directly in the folder or in its
@@ -68,15 +71,15 @@ namespace PdfWorkbench.ScanHelper
         /// runtime types, and the bridge body must not need them until Prepare has installed the
         /// resolver.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Point2f[] Detect(Mat image, string directory, out bool ambiguous)
         { var root = Prepare(directory); return ScanAiModels.Detect(image, root, out ambiguous); }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Mat RemoveShadows(Mat image, string directory, string shadowDirectory)
         { var root = Prepare(directory); return ScanAiModels.RemoveShadows(image, string.IsNullOrWhiteSpace(shadowDirectory) ? root : Program.FullPath(shadowDirectory)); }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Mat SegmentPaper(Mat image, string directory, string maskDirectory)
         {
             // Run only for its loading side effect; its return value is not used here.
@@ -101,19 +104,19 @@ namespace PdfWorkbench.ScanHelper
         /// Caps intra-op threads between 1 and 4, so an 8-core machine gets 4 and a single core
         /// gets 1.
         /// </summary>
-        static Microsoft.ML.OnnxRuntime.SessionOptions Options()
-        { return new Microsoft.ML.OnnxRuntime.SessionOptions { IntraOpNumThreads = Math.Max(1, Math.Min(4, Environment.ProcessorCount)), InterOpNumThreads = 1 }; }
+        static SessionOptions Options()
+        { return new SessionOptions { IntraOpNumThreads = Math.Max(1, Math.Min(4, Environment.ProcessorCount)), InterOpNumThreads = 1 }; }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Point2f[] Detect(Mat source, string directory, out bool ambiguous)
         {
             ambiguous = false;
             using (var options = Options())
-            using (var session = new Microsoft.ML.OnnxRuntime.InferenceSession(Model(directory, "lc100"), options))
+            using (var session = new InferenceSession(Model(directory, "lc100"), options))
             using (var small = new Mat())
             {
                 Cv2.Resize(source, small, new Size(256, 256), 0, 0, InterpolationFlags.Linear);
-                var tensor = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(ToNchw(small), new[] { 1, 3, 256, 256 });
+                var tensor = new DenseTensor<float>(ToNchw(small), new[] { 1, 3, 256, 256 });
                 // 65536 floats are four 128x128 heatmaps stored one after another.
                 var output = Forward(session, tensor, 65536);
                 int longSide = Math.Max(source.Width, source.Height);
@@ -159,12 +162,12 @@ namespace PdfWorkbench.ScanHelper
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Mat RemoveShadows(Mat source, string directory)
         {
             using (var options = Options())
-            using (var backgroundSession = new Microsoft.ML.OnnxRuntime.InferenceSession(Model(directory, "gcnet"), options))
-            using (var refineSession = new Microsoft.ML.OnnxRuntime.InferenceSession(Model(directory, "drnet"), options))
+            using (var backgroundSession = new InferenceSession(Model(directory, "gcnet"), options))
+            using (var refineSession = new InferenceSession(Model(directory, "drnet"), options))
             {
                 int longSide = Math.Max(source.Width, source.Height);
                 const int maximumDimension = 768;
@@ -183,7 +186,7 @@ namespace PdfWorkbench.ScanHelper
                         // rows and columns go at the top-left. Crops below therefore start at
                         // offset (right, bottom).
                         Cv2.CopyMakeBorder(inputMat, padded, bottom, 0, right, 0, BorderTypes.Replicate);
-                        var tensor = new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(ToNchw(padded), new[] { 1, 3, padded.Height, padded.Width });
+                        var tensor = new DenseTensor<float>(ToNchw(padded), new[] { 1, 3, padded.Height, padded.Width });
                         var background = Forward(backgroundSession, tensor, padded.Width * padded.Height * 3);
                         float[] nchw;
                         float[] guided;
@@ -194,7 +197,7 @@ namespace PdfWorkbench.ScanHelper
                             nchw = ToNchw(padded);
                             guided = Combine(nchw, background);
                             var refined = Forward(refineSession,
-                                new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(guided, new[] { 1, 6, padded.Height, padded.Width }), nchw.Length);
+                                new DenseTensor<float>(guided, new[] { 1, 6, padded.Height, padded.Width }), nchw.Length);
                             // Crops away the top-left padding and returns the refined image at the
                             // source size.
                             return FromNchw(refined, padded.Width, padded.Height, right, bottom, source.Width, source.Height);
@@ -217,7 +220,7 @@ namespace PdfWorkbench.ScanHelper
         /// For x=512 the crop starts at 448, so the tile begins 64 columns into the crop, plus any
         /// padding.
         /// </summary>
-        static Mat RefineTiled(Mat source, Mat background, Microsoft.ML.OnnxRuntime.InferenceSession session)
+        static Mat RefineTiled(Mat source, Mat background, InferenceSession session)
         {
             // The caller owns the returned Mat; it is disposed here only if a tile fails.
             var output = new Mat(source.Height, source.Width, MatType.CV_8UC3);
@@ -245,7 +248,7 @@ namespace PdfWorkbench.ScanHelper
                             Cv2.CopyMakeBorder(backgroundRect, backgroundPadded, bottom, 0, right, 0, BorderTypes.Replicate);
                             var sourceValues = ToNchw(sourcePadded);
                             var guidanceNchw = FloatNchw(backgroundPadded);
-                            var result = Forward(session, new Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float>(Combine(sourceValues, guidanceNchw), new[] { 1, 6, sourcePadded.Height, sourcePadded.Width }), sourceValues.Length);
+                            var result = Forward(session, new DenseTensor<float>(Combine(sourceValues, guidanceNchw), new[] { 1, 6, sourcePadded.Height, sourcePadded.Width }), sourceValues.Length);
                             // The offset skips both the top-left padding and the context margin
                             // before the tile.
                             using (var refined = FromNchw(result, sourcePadded.Width, sourcePadded.Height, right + x - x0, bottom + y - y0, width, height))
@@ -275,10 +278,10 @@ namespace PdfWorkbench.ScanHelper
         /// Feeds the tensor to the session's first input and reads only the first output. Throws if
         /// that output's length differs from the expected size or holds NaN or infinity.
         /// </summary>
-        static float[] Forward(Microsoft.ML.OnnxRuntime.InferenceSession session, Microsoft.ML.OnnxRuntime.Tensors.DenseTensor<float> input, int expectedLength)
+        static float[] Forward(InferenceSession session, DenseTensor<float> input, int expectedLength)
         {
             string inputName = session.InputMetadata.Keys.First();
-            using (var results = session.Run(new[] { Microsoft.ML.OnnxRuntime.NamedOnnxValue.CreateFromTensor(inputName, input) }))
+            using (var results = session.Run(new[] { NamedOnnxValue.CreateFromTensor(inputName, input) }))
             {
                 var output = results.First().AsTensor<float>().ToArray();
                 if (output.Length != expectedLength || output.Any(v => float.IsNaN(v) || float.IsInfinity(v))) throw new InvalidDataException("扫描模型返回的尺寸或数据无效。");

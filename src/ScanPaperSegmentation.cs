@@ -7,6 +7,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
@@ -19,7 +21,7 @@ namespace PdfWorkbench.ScanHelper
         /// Returns a new Mat that the caller must dispose, or null when the photo is all black or
         /// the output is flat; a missing model file throws before any work.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Mat KeepMask(Mat source, string directory)
         {
             string modelPath = Path.Combine(directory, "models", "u2netp.onnx");
@@ -41,7 +43,7 @@ namespace PdfWorkbench.ScanHelper
                 {
                     Cv2.Resize(source, resized, new Size(320, 320), 0, 0, InterpolationFlags.Lanczos4);
                     byte[] bgr = new byte[320 * 320 * 3];
-                    System.Runtime.InteropServices.Marshal.Copy(resized.Data, bgr, 0, bgr.Length);
+                    Marshal.Copy(resized.Data, bgr, 0, bgr.Length);
                     // The brightest byte in any channel becomes the scale, so a dim photo that
                     // peaks at 128 is treated as if 128 were full white.
                     int max = 0;
@@ -92,7 +94,7 @@ namespace PdfWorkbench.ScanHelper
                         }
                         using (var alpha = new Mat(320, 320, MatType.CV_8UC1))
                         {
-                            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, alpha.Data, bytes.Length);
+                            Marshal.Copy(bytes, 0, alpha.Data, bytes.Length);
                             // Disposed only if resizing fails; otherwise the caller owns it.
                             var fullSize = new Mat();
                             try

@@ -1259,7 +1259,7 @@ namespace PdfWorkbench.ScanHelper
                             }
                             // Writes straight into the result row at the tile's own columns,
                             // leaving the context pixels to their own tiles.
-                            System.Runtime.InteropServices.Marshal.Copy(row, 0, new IntPtr(result.Ptr(top + y).ToInt64() + left * 3), row.Length);
+                            Marshal.Copy(row, 0, new IntPtr(result.Ptr(top + y).ToInt64() + left * 3), row.Length);
                         }
                     }
                 }
@@ -1325,7 +1325,7 @@ namespace PdfWorkbench.ScanHelper
             {
                 Cv2.CvtColor(source, gray, ColorConversionCodes.BGR2GRAY);
                 // A small box blur is the local reference that tells whether a pixel is darker than its neighbours.
-                Cv2.Blur(gray, lowerGray, new OpenCvSharp.Size(3, 3), new OpenCvSharp.Point(-1, -1), BorderTypes.Default);
+                Cv2.Blur(gray, lowerGray, new OpenCvSharp.Size(3, 3), new Point(-1, -1), BorderTypes.Default);
                 // lowerBytes is the 3 × 3 mean of gray; darker below stays 1 unless a pixel is
                 // more than one level below that mean and reaches 0 at seven levels below, so fine
                 // dark details get no scannerPink lift.
@@ -1333,7 +1333,7 @@ namespace PdfWorkbench.ScanHelper
                 using (var paper = EstimateLocalPaper(colorBytes, gray))
                 {
                     var paperValues = new float[checked(source.Width * source.Height)];
-                    System.Runtime.InteropServices.Marshal.Copy(paper.Data, paperValues, 0, paperValues.Length);
+                    Marshal.Copy(paper.Data, paperValues, 0, paperValues.Length);
                     var result = new byte[colorBytes.Length]; double proportion = strength / 100.0;
                     for (int pixel = 0, color = 0; pixel < paperValues.Length; pixel++, color += 3)
                     {
@@ -1368,7 +1368,7 @@ namespace PdfWorkbench.ScanHelper
                         result[color + 2] = Byte(r * ((1 - proportion) + proportion * target));
                     }
                     var dst = new Mat(source.Height, source.Width, MatType.CV_8UC3);
-                    System.Runtime.InteropServices.Marshal.Copy(result, 0, dst.Data, result.Length);
+                    Marshal.Copy(result, 0, dst.Data, result.Length);
                     return dst;
                 }
             }
@@ -1388,9 +1388,9 @@ namespace PdfWorkbench.ScanHelper
             using (var smallKernelMat = Cv2.GetStructuringElement(MorphShapes.Ellipse, new OpenCvSharp.Size(smallKernel, smallKernel)))
             using (var broadKernelMat = Cv2.GetStructuringElement(MorphShapes.Ellipse, new OpenCvSharp.Size(broadKernel, broadKernel)))
             {
-                Cv2.MorphologyEx(gray, smallMax, MorphTypes.Close, smallKernelMat, new OpenCvSharp.Point(-1, -1), 1, BorderTypes.Default);
+                Cv2.MorphologyEx(gray, smallMax, MorphTypes.Close, smallKernelMat, new Point(-1, -1), 1, BorderTypes.Default);
                 Cv2.GaussianBlur(smallMax, smallSmoothed, new OpenCvSharp.Size(0, 0), smallKernel / 9.0, smallKernel / 9.0, BorderTypes.Default);
-                Cv2.MorphologyEx(gray, broadMax, MorphTypes.Close, broadKernelMat, new OpenCvSharp.Point(-1, -1), 1, BorderTypes.Default);
+                Cv2.MorphologyEx(gray, broadMax, MorphTypes.Close, broadKernelMat, new Point(-1, -1), 1, BorderTypes.Default);
                 Cv2.GaussianBlur(broadMax, broadSmoothed, new OpenCvSharp.Size(0, 0), Math.Max(1, broadKernel / 12.0), Math.Max(1, broadKernel / 12.0), BorderTypes.Default);
                 var small = ImageBytes(smallSmoothed, 1); var broad = ImageBytes(broadSmoothed, 1); var field = new float[small.Length];
                 for (int index = 0, color = 0; index < field.Length; index++, color += 3)
@@ -1403,7 +1403,7 @@ namespace PdfWorkbench.ScanHelper
                     field[index] = (float)(small[index] + chroma * Math.Max(0, broad[index] - small[index]));
                 }
                 var result = new Mat(gray.Height, gray.Width, MatType.CV_32FC1);
-                System.Runtime.InteropServices.Marshal.Copy(field, 0, result.Data, field.Length);
+                Marshal.Copy(field, 0, result.Data, field.Length);
                 return result;
             }
         }
@@ -1449,7 +1449,7 @@ namespace PdfWorkbench.ScanHelper
             double factor = Math.Pow(1.025, contrast); double offset = brightness * 2.0;
             var bytes = ImageBytes(image, 3);
             for (int i = 0; i < bytes.Length; i++) bytes[i] = Byte((bytes[i] - 127.5) * factor + 127.5 + offset);
-            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, image.Data, bytes.Length);
+            Marshal.Copy(bytes, 0, image.Data, bytes.Length);
         }
 
         /// <summary>
@@ -1562,7 +1562,7 @@ namespace PdfWorkbench.ScanHelper
             using (var max = new Mat()) using (var floatMax = new Mat()) using (var result = new Mat())
             {
                 // Closing estimates the surrounding paper while removing dark ink narrower than the kernel.
-                Cv2.MorphologyEx(sample, max, MorphTypes.Close, kernelMat, new OpenCvSharp.Point(-1, -1), 1, BorderTypes.Default);
+                Cv2.MorphologyEx(sample, max, MorphTypes.Close, kernelMat, new Point(-1, -1), 1, BorderTypes.Default);
                 max.ConvertTo(floatMax, MatType.CV_32FC3);
                 Cv2.GaussianBlur(floatMax, result, new OpenCvSharp.Size(0, 0), Math.Max(.8, kernel / 10.0), Math.Max(.8, kernel / 10.0));
                 return result.Clone();
@@ -1580,13 +1580,13 @@ namespace PdfWorkbench.ScanHelper
             using (var max = new Mat()) using (var floatMax = new Mat()) using (var smoothed = new Mat())
             using (var graySource = new Mat()) using (var grayFloat = new Mat()) using (var closedGray = new Mat()) using (var mask = new Mat(sample.Height, sample.Width, MatType.CV_32FC1)) using (var dilated = new Mat()) using (var protectedMask = new Mat()) using (var mini = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(3, 3)))
             {
-                Cv2.MorphologyEx(sample, max, MorphTypes.Close, kernel, new OpenCvSharp.Point(-1, -1), 1, BorderTypes.Default);
+                Cv2.MorphologyEx(sample, max, MorphTypes.Close, kernel, new Point(-1, -1), 1, BorderTypes.Default);
                 max.ConvertTo(floatMax, MatType.CV_32FC3);
                 // Sigma 0.7 horizontally; a zero vertical sigma makes OpenCV use the same value.
                 Cv2.GaussianBlur(floatMax, smoothed, new OpenCvSharp.Size(0, 0), .7, 0);
                 fine = FloatPixels(smoothed, 3);
                 Cv2.CvtColor(sample, graySource, ColorConversionCodes.BGR2GRAY); graySource.ConvertTo(grayFloat, MatType.CV_32FC1);
-                Cv2.MorphologyEx(grayFloat, closedGray, MorphTypes.Close, kernel, new OpenCvSharp.Point(-1, -1), 1, BorderTypes.Default);
+                Cv2.MorphologyEx(grayFloat, closedGray, MorphTypes.Close, kernel, new Point(-1, -1), 1, BorderTypes.Default);
                 var closedValues = FloatPixels(closedGray, 1); var grayBytes = ImageBytes(graySource, 1); var colors = ImageBytes(sample, 3); var artifact = new float[closedValues.Length];
                 for (int pixel = 0, color = 0; pixel < artifact.Length; pixel++, color += 3)
                 {
@@ -1893,7 +1893,7 @@ namespace PdfWorkbench.ScanHelper
                 var area = (double)image.Width * image.Height;
                 if (Cv2.CountNonZero(keep) < area * .82) { notes.Add("原照分割：模型保留的纸面不足，已停止清理，避免大块内容被误删。"); return null; }
                 Cv2.BitwiseNot(keep, removal);
-                var band = CleanupBand(image, options); var interior = new OpenCvSharp.Rect(band, band, image.Width - band * 2, image.Height - band * 2);
+                var band = CleanupBand(image, options); var interior = new Rect(band, band, image.Width - band * 2, image.Height - band * 2);
                 using (var inside = new Mat(removal, interior)) if (Cv2.CountNonZero(inside) > area * .002) { notes.Add("原照分割：候选进入纸张内部，已停止清理；可调整四角或改用轻度档。"); return null; }
                 // Only the border strip may be cleared, so the interior of the removal mask is zeroed.
                 var cleanup = removal.Clone();
