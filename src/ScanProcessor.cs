@@ -1018,7 +1018,7 @@ namespace PdfWorkbench.ScanHelper
         /// </summary>
         private static Point2f[] RefineToPaperEdges(Point2f[] normalized, byte[] colors, int width, int height)
         {
-            var newLines = new Point2f[4]; var oldLines = new Point2f[4];
+            var lineStarts = new Point2f[4]; var lineEnds = new Point2f[4];
             for (int i = 0; i < 4; i++)
             {
                 var from = Pixel(normalized[i], width, height); var to = Pixel(normalized[(i + 1) % 4], width, height);
@@ -1028,10 +1028,10 @@ namespace PdfWorkbench.ScanHelper
                 var nx = -dy / length; var ny = dx / length; if (length < 16) return null;
                 // Example: a 1000 × 750 sample searches from 52 pixels outward to 14 pixels
                 // inward.
-                var maximumInset = (int)Math.Min(52, Math.Max(width, height) * 0.1);
-                var maximumOutset = Math.Max(5, Math.Max(width, height) / 70);
+                var maximumOutset = (int)Math.Min(52, Math.Max(width, height) * 0.1);
+                var maximumInset = Math.Max(5, Math.Max(width, height) / 70);
                 double bestScore = double.NegativeInfinity; int bestDistance = 0;
-                for (int distance = -maximumInset; distance <= maximumOutset; distance++)
+                for (int distance = -maximumOutset; distance <= maximumInset; distance++)
                 {
                     var differences = new List<double>();
                     for (int step = 3; step <= 27; step++)
@@ -1050,7 +1050,7 @@ namespace PdfWorkbench.ScanHelper
                 }
                 // Without a clear step, a best score below 12, the side keeps its original
                 // endpoints.
-                if (bestScore < 12) { newLines[i] = from; oldLines[i] = to; continue; }
+                if (bestScore < 12) { lineStarts[i] = from; lineEnds[i] = to; continue; }
 
                 // A short line fit is a safer subpixel correction than moving each corner independently.
                 var t = new List<double>(); var offsets = new List<double>();
@@ -1086,15 +1086,15 @@ namespace PdfWorkbench.ScanHelper
                 }
                 // The fitted line is evaluated at t = −0.5 and 0.5, the side's two ends, and
                 // shifted along the normal.
-                newLines[i] = new Point2f((float)(from.X + nx * (intercept - .5 * slope)), (float)(from.Y + ny * (intercept - .5 * slope)));
-                oldLines[i] = new Point2f((float)(to.X + nx * (intercept + .5 * slope)), (float)(to.Y + ny * (intercept + .5 * slope)));
+                lineStarts[i] = new Point2f((float)(from.X + nx * (intercept - .5 * slope)), (float)(from.Y + ny * (intercept - .5 * slope)));
+                lineEnds[i] = new Point2f((float)(to.X + nx * (intercept + .5 * slope)), (float)(to.Y + ny * (intercept + .5 * slope)));
             }
             var corners = new Point2f[4];
             // Vertex i is where side i − 1, which ends there, meets side i.
             for (int vertex = 0; vertex < 4; vertex++)
             {
                 Point2f intersection;
-                if (!IntersectLines(newLines[(vertex + 3) % 4], oldLines[(vertex + 3) % 4], newLines[vertex], oldLines[vertex], out intersection)) return null;
+                if (!IntersectLines(lineStarts[(vertex + 3) % 4], lineEnds[(vertex + 3) % 4], lineStarts[vertex], lineEnds[vertex], out intersection)) return null;
                 if (intersection.X < -2 || intersection.Y < -2 || intersection.X > width + 1 || intersection.Y > height + 1) return null;
                 corners[vertex] = new Point2f((float)Math.Max(0, Math.Min(1, intersection.X / (width - 1))), (float)Math.Max(0, Math.Min(1, intersection.Y / (height - 1))));
             }
@@ -1168,21 +1168,23 @@ namespace PdfWorkbench.ScanHelper
                 {
                     var from = corners[side]; var to = corners[(side + 1) % 4];
                     var x = from.X * (sample.Width - 1); var y = from.Y * (sample.Height - 1);
-                    var nx = to.X * (sample.Width - 1) - x; var ny = to.Y * (sample.Height - 1) - y;
-                    var length = Math.Sqrt(nx * nx + ny * ny); if (length < 8) return false;
-                    var px = -ny / length; var py = nx / length; var differences = new List<double>(); var outside = new List<double>(); var inside = new List<double>();
+                    var dx = to.X * (sample.Width - 1) - x; var dy = to.Y * (sample.Height - 1) - y;
+                    var length = Math.Sqrt(dx * dx + dy * dy); if (length < 8) return false;
+                    var nx = -dy / length; var ny = dx / length; var differences = new List<double>(); var outside = new List<double>(); var inside = new List<double>();
                     var offset = Math.Max(3, Math.Max(sample.Width, sample.Height) / 110.0);
                     for (int step = 2; step <= 18; step++)
                     {
-                        var fraction = step / 20.0; var px0 = x + nx * fraction; var py0 = y + ny * fraction;
-                        int xo = (int)Math.Round(px0 + px * offset), yo = (int)Math.Round(py0 + py * offset), xi = (int)Math.Round(px0 - px * offset), yi = (int)Math.Round(py0 - py * offset);
-                        if (xo < 0 || yo < 0 || xi < 0 || yi < 0 || xo >= sample.Width || xi >= sample.Width || yo >= sample.Height || yi >= sample.Height) continue;
-                        int oi = (yo * sample.Width + xo) * 3, ii = (yi * sample.Width + xi) * 3;
-                        differences.Add((Math.Abs(colors[oi] - colors[ii]) + Math.Abs(colors[oi + 1] - colors[ii + 1]) + Math.Abs(colors[oi + 2] - colors[ii + 2])) / 3.0);
+                        var fraction = step / 20.0; var pointX = x + dx * fraction; var pointY = y + dy * fraction;
+                        int xi = (int)Math.Round(pointX + nx * offset), yi = (int)Math.Round(pointY + ny * offset), xo = (int)Math.Round(pointX - nx * offset), yo = (int)Math.Round(pointY - ny * offset);
+                        if (xi < 0 || yi < 0 || xo < 0 || yo < 0 || xi >= sample.Width || xo >= sample.Width || yi >= sample.Height || yo >= sample.Height) continue;
+                        int ii = (yi * sample.Width + xi) * 3, oi = (yo * sample.Width + xo) * 3;
+                        differences.Add((Math.Abs(colors[ii] - colors[oi]) + Math.Abs(colors[ii + 1] - colors[oi + 1]) + Math.Abs(colors[ii + 2] - colors[oi + 2])) / 3.0);
                         // outside collects the pixel taken against the normal, beyond the outline,
                         // and inside the pixel along the normal.
-                        outside.Add((colors[ii] + colors[ii + 1] + colors[ii + 2]) / 3.0);
-                        inside.Add((colors[oi] + colors[oi + 1] + colors[oi + 2]) / 3.0);
+
+                        outside.Add((colors[oi] + colors[oi + 1] + colors[oi + 2]) / 3.0);
+                        inside.Add((colors[ii] + colors[ii + 1] + colors[ii + 2]) / 3.0);
+
                     }
                     if (differences.Count < 6) continue; useful++; differences.Sort(); outside.Sort(); inside.Sort();
                     var difference = differences[differences.Count / 2]; var outsideLight = outside[outside.Count / 2]; var insideLight = inside[inside.Count / 2];
