@@ -1323,15 +1323,15 @@ namespace PdfWorkbench.ScanHelper
         // Normalizes the local paper brightness and scales all three channels by one gain, so ink hue is kept.
         private static Mat EnhanceLocalColor(Mat source, int strength)
         {
-            using (var gray = new Mat()) using (var lowerGray = new Mat())
+            using (var gray = new Mat()) using (var meanGray = new Mat())
             {
                 Cv2.CvtColor(source, gray, ColorConversionCodes.BGR2GRAY);
                 // A small box blur is the local reference that tells whether a pixel is darker than its neighbours.
-                Cv2.Blur(gray, lowerGray, new OpenCvSharp.Size(3, 3), new Point(-1, -1), BorderTypes.Default);
-                // lowerBytes is the 3 × 3 mean of gray; darker below stays 1 unless a pixel is
+                Cv2.Blur(gray, meanGray, new OpenCvSharp.Size(3, 3), new Point(-1, -1), BorderTypes.Default);
+                // meanBytes is the 3 × 3 mean of gray; notDarker below stays 1 unless a pixel is
                 // more than one level below that mean and reaches 0 at seven levels below, so fine
-                // dark details get no scannerPink lift.
-                var colorBytes = ImageBytes(source, 3); var grayBytes = ImageBytes(gray, 1); var lowerBytes = ImageBytes(lowerGray, 1);
+                // dark details get no faintMark lift.
+                var colorBytes = ImageBytes(source, 3); var grayBytes = ImageBytes(gray, 1); var meanBytes = ImageBytes(meanGray, 1);
                 using (var paper = EstimateLocalPaper(colorBytes, gray))
                 {
                     var paperValues = new float[checked(source.Width * source.Height)];
@@ -1345,10 +1345,10 @@ namespace PdfWorkbench.ScanHelper
                         // means the pixel matches the paper.
                         double localPaper = Math.Max(48, paperValues[pixel]), relative = localGray / localPaper;
                         double localBalance = Math.Min(r - g, r - b);
-                        double darker = 1 - SmoothStep((lowerBytes[pixel] - localGray - 1) / 6);
+                        double notDarker = 1 - SmoothStep((meanBytes[pixel] - localGray - 1) / 6);
                         double neutral = 1 - SmoothStep((max - min - 8) / 24);
                         double pinkish = SmoothStep((localBalance - 2) / 8);
-                        double scannerPink = SmoothStep((relative - 0.87) / 0.12) * darker * neutral * (1 - pinkish);
+                        double faintMark = SmoothStep((relative - 0.87) / 0.12) * notDarker * neutral * (1 - pinkish);
                         // The gain lifts paper toward 250 but stays within 0.8 to 2.2 and never
                         // pushes the brightest channel past 253.
                         double paperGain = Math.Min(Clamp(250 / localPaper, .8, 2.2), 253 / Math.Max(1, max));
@@ -1357,9 +1357,9 @@ namespace PdfWorkbench.ScanHelper
                         // gray to about 250.
                         double normalized = Math.Pow(Clamp((scanned - 4) / 246, 0, 1), 1.035) * 250;
                         // Faint neutral marks close to the paper tone are lifted further toward white.
-                        normalized += .35 * scannerPink * Math.Max(0, 250 - normalized);
+                        normalized += .35 * faintMark * Math.Max(0, 250 - normalized);
                         // target is one factor applied to all three channels, so hue is kept,
-                        // capped so no channel exceeds 255. Example ignoring the scannerPink lift:
+                        // capped so no channel exceeds 255. Example ignoring the faintMark lift:
                         // BGR (178,180,182) on paper 200 gives gain 1.25, scanned 225, normalized
                         // ≈ 224 and a factor of about 1.24, so at strength 100 the first channel
                         // becomes about 221.
@@ -1398,11 +1398,11 @@ namespace PdfWorkbench.ScanHelper
                 for (int index = 0, color = 0; index < field.Length; index++, color += 3)
                 {
                     // Reddish pixels lean toward the broad estimate so creamy or aged paper is kept.
-                    var chroma = SmoothStep((Math.Min(bgr[color + 2] - bgr[color + 1], bgr[color + 2] - bgr[color]) - 2) / 8.0);
+                    var reddish = SmoothStep((Math.Min(bgr[color + 2] - bgr[color + 1], bgr[color + 2] - bgr[color]) - 2) / 8.0);
                     // Pixels whose third channel exceeds both others by more than 2 start taking
                     // the broad estimate, fully at 10 more; the broad value only counts where it
                     // is brighter than the small one.
-                    field[index] = (float)(small[index] + chroma * Math.Max(0, broad[index] - small[index]));
+                    field[index] = (float)(small[index] + reddish * Math.Max(0, broad[index] - small[index]));
                 }
                 var result = new Mat(gray.Height, gray.Width, MatType.CV_32FC1);
                 Marshal.Copy(field, 0, result.Data, field.Length);
@@ -1517,9 +1517,9 @@ namespace PdfWorkbench.ScanHelper
                             int i = x * 3;
                             // Each channel is divided by the matching channel of the broad paper
                             // estimate, so paper goes to white while ink keeps its channel ratios.
-                            double red = PreserveTone(input[i], SampleField(broad, width, x0, x1, y0, y1, fx, fy, 3, 0));
+                            double blue = PreserveTone(input[i], SampleField(broad, width, x0, x1, y0, y1, fx, fy, 3, 0));
                             double green = PreserveTone(input[i + 1], SampleField(broad, width, x0, x1, y0, y1, fx, fy, 3, 1));
-                            double blue = PreserveTone(input[i + 2], SampleField(broad, width, x0, x1, y0, y1, fx, fy, 3, 2));
+                            double red = PreserveTone(input[i + 2], SampleField(broad, width, x0, x1, y0, y1, fx, fy, 3, 2));
                             if (fine != null)
                             {
                                 double guard = SampleField(protection, width, x0, x1, y0, y1, fx, fy, 1, 0);
@@ -1528,16 +1528,17 @@ namespace PdfWorkbench.ScanHelper
                                 // the finer paper estimate; Max(0, …) means creases can only be
                                 // brightened. Example: lowest channel 212.5, guard 0.2 and weight
                                 // 0.7 give 0.5 × 0.8 × 0.7 = 0.28.
-                                double foreground = Clamp((Math.Min(red, Math.Min(green, blue)) - 190) / 45, 0, 1) * (1 - guard) * creaseProportion;
-                                red += foreground * Math.Max(0, PreserveTone(input[i], SampleField(fine, width, x0, x1, y0, y1, fx, fy, 3, 0)) - red);
+                                double foreground = Clamp((Math.Min(blue, Math.Min(green, red)) - 190) / 45, 0, 1) * (1 - guard) * creaseProportion;
+                                blue += foreground * Math.Max(0, PreserveTone(input[i], SampleField(fine, width, x0, x1, y0, y1, fx, fy, 3, 0)) - blue);
                                 green += foreground * Math.Max(0, PreserveTone(input[i + 1], SampleField(fine, width, x0, x1, y0, y1, fx, fy, 3, 1)) - green);
-                                blue += foreground * Math.Max(0, PreserveTone(input[i + 2], SampleField(fine, width, x0, x1, y0, y1, fx, fy, 3, 2)) - blue);
+                                red += foreground * Math.Max(0, PreserveTone(input[i + 2], SampleField(fine, width, x0, x1, y0, y1, fx, fy, 3, 2)) - red);
                             }
                             // The output moves from the input toward the corrected value by
                             // strength / 100.
-                            output[i] = Byte(input[i] + proportion * (red - input[i]));
+                            output[i] = Byte(input[i] + proportion * (blue - input[i]));
                             output[i + 1] = Byte(input[i + 1] + proportion * (green - input[i + 1]));
-                            output[i + 2] = Byte(input[i + 2] + proportion * (blue - input[i + 2]));
+                            output[i + 2] = Byte(input[i + 2] + proportion * (red - input[i + 2]));
+
                         }
                         Marshal.Copy(output, 0, result.Ptr(y), output.Length);
                     }
@@ -1592,13 +1593,13 @@ namespace PdfWorkbench.ScanHelper
                 var closedValues = FloatPixels(closedGray, 1); var grayBytes = ImageBytes(graySource, 1); var colors = ImageBytes(sample, 3); var artifact = new float[closedValues.Length];
                 for (int pixel = 0, color = 0; pixel < artifact.Length; pixel++, color += 3)
                 {
-                    var paperR = colors[color] / Math.Max(45.0, broad[color]); var paperG = colors[color + 1] / Math.Max(45.0, broad[color + 1]); var paperB = colors[color + 2] / Math.Max(45.0, broad[color + 2]);
-                    // brightLap measures how much darker a pixel is than its closed surroundings,
-                    // reaching 1 at 6.5 levels; pinkLocal measures how unevenly the channels
+                    var paperB = colors[color] / Math.Max(45.0, broad[color]); var paperG = colors[color + 1] / Math.Max(45.0, broad[color + 1]); var paperR = colors[color + 2] / Math.Max(45.0, broad[color + 2]);
+                    // darkStroke measures how much darker a pixel is than its closed surroundings,
+                    // reaching 1 at 6.5 levels; localTint measures how unevenly the channels
                     // differ from the broad paper, reaching 1 at a spread of 8%.
-                    var brightLap = Clamp((closedValues[pixel] - grayBytes[pixel] - 1.5) / 5, 0, 1);
-                    var pinkLocal = Clamp((Math.Max(paperR, Math.Max(paperG, paperB)) - Math.Min(paperR, Math.Min(paperG, paperB)) - .025) / .055, 0, 1);
-                    artifact[pixel] = (float)Math.Max(brightLap, pinkLocal);
+                    var darkStroke = Clamp((closedValues[pixel] - grayBytes[pixel] - 1.5) / 5, 0, 1);
+                    var localTint = Clamp((Math.Max(paperB, Math.Max(paperG, paperR)) - Math.Min(paperB, Math.Min(paperG, paperR)) - .025) / .055, 0, 1);
+                    artifact[pixel] = (float)Math.Max(darkStroke, localTint);
                 }
                 // The protection mask is dilated by one pixel and slightly blurred so stroke edges
                 // are covered as well.
