@@ -126,14 +126,14 @@ namespace PdfWorkbench.ScanHelper
                 int maskWidth = Math.Max(16, (int)Math.Round(source.Width * ratio)), maskHeight = Math.Max(16, (int)Math.Round(source.Height * ratio));
                 var points = new List<Point2f>();
                 for (int corner = 0; corner < 4; corner++)
-                using (var small128 = new Mat(128, 128, MatType.CV_32FC1))
+                using (var heatmap = new Mat(128, 128, MatType.CV_32FC1))
                 using (var resized = new Mat())
-                using (var square = new Mat(maskHeight, maskWidth, MatType.CV_8UC1))
+                using (var mask = new Mat(maskHeight, maskWidth, MatType.CV_8UC1))
                 {
                     // Copies the slice for this corner, starting at corner*16384, into a freshly
                     // allocated continuous 128x128 float Mat.
-                    Marshal.Copy(output, corner * 128 * 128, small128.Data, 128 * 128);
-                    Cv2.Resize(small128, resized, new Size(maskWidth, maskHeight), 0, 0, InterpolationFlags.Linear);
+                    Marshal.Copy(output, corner * 128 * 128, heatmap.Data, 128 * 128);
+                    Cv2.Resize(heatmap, resized, new Size(maskWidth, maskHeight), 0, 0, InterpolationFlags.Linear);
                     float[] mapValues = new float[maskWidth * maskHeight];
                     Marshal.Copy(resized.Data, mapValues, 0, mapValues.Length);
                     byte[] bytes = new byte[mapValues.Length];
@@ -143,11 +143,11 @@ namespace PdfWorkbench.ScanHelper
                     // A peak below 0.3 means this corner was not found, and the whole result is
                     // null.
                     if (maximum < 0.3f) return null;
-                    Marshal.Copy(bytes, 0, square.Data, bytes.Length);
+                    Marshal.Copy(bytes, 0, mask.Data, bytes.Length);
                     // With Otsu the given threshold of 0 is ignored and OpenCV picks the cut from
                     // the histogram.
-                    Cv2.Threshold(square, square, 0, 255, ThresholdTypes.Otsu);
-                    Cv2.FindContours(square, out var contours, out var hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                    Cv2.Threshold(mask, mask, 0, 255, ThresholdTypes.Otsu);
+                    Cv2.FindContours(mask, out var contours, out var hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
                     var candidates = contours.Where(c => c.Length >= 3 && Cv2.ContourArea(c) > 0).OrderByDescending(c => Cv2.ContourArea(c)).ToArray();
                     if (candidates.Length == 0) return null;
                     double total = candidates.Sum(c => Cv2.ContourArea(c));
@@ -179,13 +179,13 @@ namespace PdfWorkbench.ScanHelper
                     Cv2.Resize(source, inputMat, new Size(Math.Max(1, (int)Math.Round(source.Width * ratio)), Math.Max(1, (int)Math.Round(source.Height * ratio))), 0, 0, ratio < 1 ? InterpolationFlags.Area : InterpolationFlags.Linear);
                     // Pads each side up to a multiple of 32; a height of 700 gives 4 extra rows,
                     // and a height already divisible by 32 gives 0.
-                    int bottom = (32 - inputMat.Height % 32) % 32, right = (32 - inputMat.Width % 32) % 32;
+                    int top = (32 - inputMat.Height % 32) % 32, left = (32 - inputMat.Width % 32) % 32;
                     using (var padded = new Mat())
                     {
                         // The first and third margin arguments are top and left, so the replicated
                         // rows and columns go at the top-left. Crops below therefore start at
-                        // offset (right, bottom).
-                        Cv2.CopyMakeBorder(inputMat, padded, bottom, 0, right, 0, BorderTypes.Replicate);
+                        // offset (left, top).
+                        Cv2.CopyMakeBorder(inputMat, padded, top, 0, left, 0, BorderTypes.Replicate);
                         var tensor = new DenseTensor<float>(ToNchw(padded), new[] { 1, 3, padded.Height, padded.Width });
                         var background = Forward(backgroundSession, tensor, padded.Width * padded.Height * 3);
                         float[] nchw;
@@ -200,11 +200,11 @@ namespace PdfWorkbench.ScanHelper
                                 new DenseTensor<float>(guided, new[] { 1, 6, padded.Height, padded.Width }), nchw.Length);
                             // Crops away the top-left padding and returns the refined image at the
                             // source size.
-                            return FromNchw(refined, padded.Width, padded.Height, right, bottom, source.Width, source.Height);
+                            return FromNchw(refined, padded.Width, padded.Height, left, top, source.Width, source.Height);
                         }
                         // Strips the padding from the planar background and keeps it as float BGR
                         // at the reduced size before upscaling.
-                        using (var smallBackground = FloatBgr(background, padded.Width, padded.Height, right, bottom, inputMat.Width, inputMat.Height))
+                        using (var smallBackground = FloatBgr(background, padded.Width, padded.Height, left, top, inputMat.Width, inputMat.Height))
                         using (var backgroundFloat = new Mat())
                         {
                             Cv2.Resize(smallBackground, backgroundFloat, source.Size(), 0, 0, InterpolationFlags.Linear);
@@ -243,15 +243,15 @@ namespace PdfWorkbench.ScanHelper
                         {
                             // Each crop is padded on its own because crops at the edges vary in
                             // size.
-                            int bottom = (32 - sourceRect.Height % 32) % 32, right = (32 - sourceRect.Width % 32) % 32;
-                            Cv2.CopyMakeBorder(sourceRect, sourcePadded, bottom, 0, right, 0, BorderTypes.Replicate);
-                            Cv2.CopyMakeBorder(backgroundRect, backgroundPadded, bottom, 0, right, 0, BorderTypes.Replicate);
+                            int top = (32 - sourceRect.Height % 32) % 32, left = (32 - sourceRect.Width % 32) % 32;
+                            Cv2.CopyMakeBorder(sourceRect, sourcePadded, top, 0, left, 0, BorderTypes.Replicate);
+                            Cv2.CopyMakeBorder(backgroundRect, backgroundPadded, top, 0, left, 0, BorderTypes.Replicate);
                             var sourceValues = ToNchw(sourcePadded);
                             var guidanceNchw = FloatNchw(backgroundPadded);
                             var result = Forward(session, new DenseTensor<float>(Combine(sourceValues, guidanceNchw), new[] { 1, 6, sourcePadded.Height, sourcePadded.Width }), sourceValues.Length);
                             // The offset skips both the top-left padding and the context margin
                             // before the tile.
-                            using (var refined = FromNchw(result, sourcePadded.Width, sourcePadded.Height, right + x - x0, bottom + y - y0, width, height))
+                            using (var refined = FromNchw(result, sourcePadded.Width, sourcePadded.Height, left + x - x0, top + y - y0, width, height))
                                 refined.CopyTo(outputTile);
                         }
                     }
