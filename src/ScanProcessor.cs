@@ -146,7 +146,7 @@ namespace PdfWorkbench.ScanHelper
                 // Declared outside the try so the finally block can release whichever masks are
                 // still owned if a later step throws; each variable is set to null once its Mat is
                 // handed on or disposed early.
-                Mat keep = null, intermediate = null, cleanupMask = null;
+                Mat keep = null, warpedKeep = null, cleanupMask = null;
                 try
                 {
                     // The paper mask is computed on the upright photo before warping and carried
@@ -162,8 +162,8 @@ namespace PdfWorkbench.ScanHelper
                     using (transform)
                     {
                         // The keep mask is warped with the page transform and the photo-sized copy
-                        // is freed at once; intermediate now lives in rectified page coordinates.
-                        if (keep != null) { intermediate = WarpSourceKeepMask(keep, transform, rectified.Size()); keep.Dispose(); keep = null; }
+                        // is freed at once; warpedKeep now lives in rectified page coordinates.
+                        if (keep != null) { warpedKeep = WarpSourceKeepMask(keep, transform, rectified.Size()); keep.Dispose(); keep = null; }
                         // The plan is computed on the straightened page; null means no flattening,
                         // and processingNotes records why.
                         var dewarpPlan = PlanTextDewarp(rectified, options, processingNotes);
@@ -183,7 +183,7 @@ namespace PdfWorkbench.ScanHelper
                             // The mask follows the same displacement so it stays aligned with the
                             // dewarped page; the mask flag selects nearest-neighbour sampling so
                             // its values stay exactly 0 or 255.
-                            if (dewarpPlan != null && intermediate != null) { var movedMask = dewarpPlan.Remap(intermediate, true); intermediate.Dispose(); intermediate = movedMask; }
+                            if (dewarpPlan != null && warpedKeep != null) { var movedMask = dewarpPlan.Remap(warpedKeep, true); warpedKeep.Dispose(); warpedKeep = movedMask; }
                             // These notes only describe the crease setting; the crease fields
                             // themselves are computed inside EnhancePreserveInk, which runs only
                             // for the preserve shadow mode with strength above zero.
@@ -206,7 +206,7 @@ namespace PdfWorkbench.ScanHelper
                                 // which is why it is read here rather than with the other options.
                                 reply["finishApplied"] = options.FinishApplied;
                                 // Conservative border cleanup is applied after enhancement so it cannot create page-sized artifacts.
-                                cleanupMask = ApplyBorderCleanup(enhanced, working, intermediate, options, processingNotes);
+                                cleanupMask = ApplyBorderCleanup(enhanced, working, warpedKeep, options, processingNotes);
                                 if (!string.IsNullOrWhiteSpace(maskPreview))
                                 {
                                     // With a null mask the preview is just the downscaled result
@@ -228,7 +228,7 @@ namespace PdfWorkbench.ScanHelper
                         }
                     }
                 }
-                finally { if (keep != null) keep.Dispose(); if (intermediate != null) intermediate.Dispose(); if (cleanupMask != null) cleanupMask.Dispose(); }
+                finally { if (keep != null) keep.Dispose(); if (warpedKeep != null) warpedKeep.Dispose(); if (cleanupMask != null) cleanupMask.Dispose(); }
                 return reply;
             }
         }
@@ -1231,7 +1231,7 @@ namespace PdfWorkbench.ScanHelper
                         // Dilating and then feathering the ink mask keeps the paper lift away from
                         // stroke edges.
                         Marshal.Copy(inkMask, 0, mask.Data, inkMask.Length); Cv2.Dilate(mask, grown, kernel); Cv2.GaussianBlur(grown, feathered, new OpenCvSharp.Size(5, 5), .65, .65);
-                        var order = FloatPixels(feathered, 1); var row = new byte[outWidth * 3];
+                        var featheredInk = FloatPixels(feathered, 1); var row = new byte[outWidth * 3];
                         for (int y = 0; y < outHeight; y++)
                         {
                             for (int x = 0; x < outWidth; x++)
@@ -1245,7 +1245,7 @@ namespace PdfWorkbench.ScanHelper
                                 var neutral = 1 - SmoothStep((brightest - darkest - 8) / 22);
                                 // paperMask reaches 1 only for neutral pixels whose darkest
                                 // channel is at least 244, fades to 0 at 208, and is 0 on ink.
-                                var paperMask = SmoothStep((darkest - 208) / 36) * Math.Max(0, 1 - order[local]) * neutral;
+                                var paperMask = SmoothStep((darkest - 208) / 36) * Math.Max(0, 1 - featheredInk[local]) * neutral;
                                 // Example in crisp mode: BGR (228,230,232), gray 230, equal blur
                                 // and no ink give neutral 1, paperMask ≈ 0.58 and requestedDepth =
                                 // 25 × 0.58 × 0.72 ≈ 10.5 with no edge bias, so the pixel becomes
@@ -1708,7 +1708,7 @@ namespace PdfWorkbench.ScanHelper
                 int paperLight = HistogramPercentile(histogramAfter, samples * depth, .75), paperDark = HistogramPercentile(histogram, samples * depth, .75);
                 replacement[side] = new byte[3]; for (int channel = 0; channel < 3; channel++) replacement[side][channel] = (byte)HistogramPercentile(colorHistograms[channel], samples * depth, .75);
                 if (paperLight < 170 || paperDark < 85) { evidence.Add(names[side] + "侧纸面证据不足"); continue; }
-                var candidate = new byte[samples * band]; var edgeClear = new bool[samples]; var lowLight = new int[samples];
+                var candidate = new byte[samples * band]; var edgeClear = new bool[samples]; var paperLike = new int[samples];
                 for (int sample = 0; sample < samples; sample++)
                 {
                     int clear = 0; for (int pixel = 0; pixel < exposedDepth; pixel++)
@@ -1716,8 +1716,8 @@ namespace PdfWorkbench.ScanHelper
                         int index = sample * exposedDepth + pixel, originalLight = SmartLight(originalStrip, index), enhancedLight = SmartLight(enhancedStrip, index), color = index * 3;
                         // In the reference zone, a pixel dark both before and after enhancement
                         // counts toward that sample's edgeClear, and one near paper brightness
-                        // toward lowLight.
-                        if (pixel >= band) { if (enhancedLight < 90 && originalLight < 70) clear++; if (enhancedLight > paperLight - 25) lowLight[sample]++; continue; }
+                        // toward paperLike.
+                        if (pixel >= band) { if (enhancedLight < 90 && originalLight < 70) clear++; if (enhancedLight > paperLight - 25) paperLike[sample]++; continue; }
                         var chroma = Math.Max(originalStrip[color], Math.Max(originalStrip[color + 1], originalStrip[color + 2])) - Math.Min(originalStrip[color], Math.Min(originalStrip[color + 1], originalStrip[color + 2]));
                         // A band pixel becomes a candidate when it is clearly darker than paper in
                         // both images and either nearly neutral or very dark.
@@ -1728,7 +1728,7 @@ namespace PdfWorkbench.ScanHelper
                     // never cleared.
                     edgeClear[sample] = clear > depth * .7;
                 }
-                var queue = new int[candidate.Length]; var visited = new bool[samples]; int accepted = 0, rejected = 0;
+                var queue = new int[candidate.Length]; var touchesEdge = new bool[samples]; int accepted = 0, rejected = 0;
                 for (int start = 0; start < candidate.Length; start++)
                 {
                     // Breadth-first flood fill over candidate pixels connected across the depth
@@ -1740,17 +1740,18 @@ namespace PdfWorkbench.ScanHelper
                     {
                         int item = queue[head++], sample = item / band, pixel = item % band;
                         minimumSample = Math.Min(minimumSample, sample); maximumSample = Math.Max(maximumSample, sample);
-                        // visited records samples where the group reaches the outer two pixels,
+                        // touchesEdge records samples where the group reaches the outer two pixels,
                         // that is, touches the image edge.
-                        if (pixel <= 1) visited[sample] = true;
+                        if (pixel <= 1) touchesEdge[sample] = true;
                         if (pixel > 0) Push(item - 1); if (pixel + 1 < band) Push(item + 1); Push(item - band); Push(item + band);
                     }
                     int span = maximumSample - minimumSample + 1, coverage = 0, light = 0, gaps = 0, gap = 0;
-                    // Runs one past the last sample so a gap still open there is closed; visited
-                    // is reset along the way for the next group.
+                    // Runs one past the last sample so a gap still open there is closed;
+                    // touchesEdge is reset along the way for the next group.
+
                     for (int sample = minimumSample; sample <= maximumSample + 1; sample++)
                     {
-                        if (sample <= maximumSample) { if (visited[sample]) coverage++; visited[sample] = false; light += lowLight[sample]; }
+                        if (sample <= maximumSample) { if (touchesEdge[sample]) coverage++; touchesEdge[sample] = false; light += paperLike[sample]; }
                         // Only short clear runs, at most max(5, 1.2% of the side) samples, count
                         // as gaps.
                         if (sample <= maximumSample && edgeClear[sample]) gap++;
@@ -1902,7 +1903,7 @@ namespace PdfWorkbench.ScanHelper
                 var cleanup = removal.Clone();
                 try
                 {
-                    using (var exterior = new Mat(cleanup, interior)) exterior.SetTo(Scalar.All(0));
+                    using (var interiorCleanup = new Mat(cleanup, interior)) interiorCleanup.SetTo(Scalar.All(0));
                     if (Cv2.CountNonZero(cleanup) == 0) { cleanup.Dispose(); notes.Add("原照分割：当前外沿范围内没有需要清理的区域。"); return null; }
                     notes.Add("原照分割（实验）：蒙版先在原照片生成，仅清理所设 " + options.BorderWidth.ToString("0.##", CultureInfo.InvariantCulture) + "% 外沿；请对照清理蒙版。");
                     return cleanup;
@@ -2081,7 +2082,7 @@ namespace PdfWorkbench.ScanHelper
                 // columns; neighbouring FieldX values 1 pixel apart give a stretch of 1.13
                 // (allowed), 2.5 pixels apart 1.32 (refused). Any shift above 2.5% of the page
                 // size is refused outright.
-                for (int y = 1; y < gridHeight && stable != false; y++) for (int x = 1; x < gridWidth; x++)
+                for (int y = 1; y < gridHeight && stable; y++) for (int x = 1; x < gridWidth; x++)
                 {
                     int index = y * gridWidth + x, previous = index - 1, up = index - gridWidth;
                     var xxRatio = 1 + (verticalFlat[index] - verticalFlat[previous]) / sourceXStep;
@@ -2323,15 +2324,15 @@ namespace PdfWorkbench.ScanHelper
                 Marshal.Copy(cleaned, 0, mask.Data, pixels);
                 // A small, wide dilation joins the glyphs of one line without bridging adjacent lines.
                 using (var kernel = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(Math.Max(3, (int)Math.Round(medianHeight * 1.2) | 1), Math.Max(1, (int)Math.Round(medianHeight * .18)))))
-                using (var closed = new Mat()) using (var unusedLabels = new Mat()) using (var unusedStats = new Mat()) using (var unusedCentroids = new Mat())
+                using (var closed = new Mat()) using (var lineLabels = new Mat()) using (var lineStats = new Mat()) using (var unusedCentroids = new Mat())
                 {
                     // Example: a median glyph height of 20 gives a 25 × 4 dilation kernel.
-                    Cv2.Dilate(mask, closed, kernel); int labeled = Cv2.ConnectedComponentsWithStats(closed, unusedLabels, unusedStats, unusedCentroids, PixelConnectivity.Connectivity8, MatType.CV_32SC1);
-                    var labeledPixels = IntPixels(unusedLabels); int[] stats0 = IntPixels(unusedStats);
+                    Cv2.Dilate(mask, closed, kernel); int labeled = Cv2.ConnectedComponentsWithStats(closed, lineLabels, lineStats, unusedCentroids, PixelConnectivity.Connectivity8, MatType.CV_32SC1);
+                    var labeledPixels = IntPixels(lineLabels); int[] lineStatValues = IntPixels(lineStats);
                     var result = new List<TextCurve>();
                     for (int i = 1; i < labeled; i++)
                     {
-                        int left0 = stats0[i * 5], top0 = stats0[i * 5 + 1], cw0 = stats0[i * 5 + 2], ch0 = stats0[i * 5 + 3];
+                        int left0 = lineStatValues[i * 5], top0 = lineStatValues[i * 5 + 1], cw0 = lineStatValues[i * 5 + 2], ch0 = lineStatValues[i * 5 + 3];
                         // A line must span 32% of the width, stand between 0.45 and 3.2 glyph
                         // heights tall and be at least five times wider than tall.
                         if (cw0 < w * .32 || ch0 < medianHeight * .45 || ch0 > medianHeight * 3.2 || (double)cw0 / ch0 < 5) continue;
